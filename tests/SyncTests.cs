@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -68,7 +69,7 @@ namespace ADSyn.Tests
                 connection.Open();
                 using (MySqlDataReader reader = command.ExecuteReader())
                 {
-                    var rows = new System.Collections.Generic.List<string>();
+                    var rows = new List<string>();
                     while (reader.Read())
                         rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
                     return rows.ToArray();
