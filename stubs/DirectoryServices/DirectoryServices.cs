@@ -31,7 +31,7 @@ namespace System.DirectoryServices
 
         public PropertyCollection Properties
         {
-            get { return properties ??= Search(DistinguishedName, "(objectClass=*)", SearchScope.Base).Single().Properties; }
+            get { return properties ??= Search("(objectClass=*)", SearchScope.Base).Single().Properties; }
         }
 
         /// <summary>
@@ -46,14 +46,14 @@ namespace System.DirectoryServices
                 : new List<object>();
         }
 
-        internal SearchResultCollection Search(string baseDn, string filter, SearchScope scope)
+        internal SearchResultCollection Search(string filter, SearchScope scope)
         {
             string[] hostAndPort = Server.Split(':');
             var identifier = new LdapDirectoryIdentifier(hostAndPort[0], hostAndPort.Length > 1 ? int.Parse(hostAndPort[1]) : 389);
             using (var connection = new LdapConnection(identifier) { AuthType = AuthType.Anonymous })
             {
                 connection.SessionOptions.ProtocolVersion = 3;
-                var response = (SearchResponse)connection.SendRequest(new SearchRequest(baseDn, filter, scope));
+                var response = (SearchResponse)connection.SendRequest(new SearchRequest(DistinguishedName, filter, scope));
                 var results = new SearchResultCollection();
                 foreach (SearchResultEntry entry in response.Entries)
                 {
@@ -86,7 +86,7 @@ namespace System.DirectoryServices
         /// </summary>
         public SearchResultCollection FindAll()
         {
-            SearchResultCollection results = searchRoot.Search(searchRoot.DistinguishedName, filter, SearchScope.Subtree);
+            SearchResultCollection results = searchRoot.Search(filter, SearchScope.Subtree);
             if (Sort != null)
                 results.Sort((a, b) => StringComparer.OrdinalIgnoreCase.Compare(a.Properties[Sort.PropertyName][0], b.Properties[Sort.PropertyName][0]));
             return results;
