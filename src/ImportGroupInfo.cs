@@ -31,10 +31,10 @@ namespace ADSyn
         public void GetGroupInfo()
         {
             string strFilter = "(&(objectCategory=group)(objectClass=group))";
-            DirectoryEntry entry = new DirectoryEntry(strADPath);
-            DirectorySearcher searcher = new DirectorySearcher(entry, strFilter);
+            using DirectoryEntry entry = new DirectoryEntry(strADPath);
+            using DirectorySearcher searcher = new DirectorySearcher(entry, strFilter);
             searcher.Sort = new SortOption("name", SortDirection.Ascending);
-            SearchResultCollection resultCol = searcher.FindAll();
+            using SearchResultCollection resultCol = searcher.FindAll();
             ArrayList listGroups = new ArrayList();
             foreach (SearchResult item in resultCol)
             {

@@ -28,13 +28,16 @@ namespace ADSyn
         public void GetGroupUserInfo()
         {
             string strFilter = "(&(objectCategory=group)(objectClass=group))";
-            DirectoryEntry entry = new DirectoryEntry(strADPath);
-            DirectorySearcher searcher = new DirectorySearcher(entry, strFilter);
+            using DirectoryEntry entry = new DirectoryEntry(strADPath);
+            using DirectorySearcher searcher = new DirectorySearcher(entry, strFilter);
             searcher.Sort = new SortOption("name", SortDirection.Ascending);
-            SearchResultCollection resultCol = searcher.FindAll();
+            using SearchResultCollection resultCol = searcher.FindAll();
+            using DbConnection conn = db.CreateConnection();
+            conn.Open();
+            using DbTransaction trans = conn.BeginTransaction();
             // Every membership row is deleted first, so the table holds only what this run
-            // inserts. An exception midway leaves only the pairs inserted so far.
-            db.ExecuteNonQuery(CommandType.Text, "delete from UserGroup");
+            // inserts. An exception midway rolls the transaction back and leaves the table as it was.
+            db.ExecuteNonQuery(trans, CommandType.Text, "delete from UserGroup");
 
             foreach (SearchResult item in resultCol)
             {                
@@ -43,14 +46,14 @@ namespace ADSyn
                 // this.
                 long lGroupID = GetGroupIDByName(strGroupName);
 
-                DirectoryEntry task = new DirectoryEntry(item.Path);
+                using DirectoryEntry task = new DirectoryEntry(item.Path);
                 // Calls the ADSI Members method through reflection. Each returned native object is
                 // wrapped in a DirectoryEntry below.
                 object Members1 = task.Invoke("Members", null);
 
                 foreach (object member in (IEnumerable)Members1)
                 {
-                    DirectoryEntry u1 = new DirectoryEntry(member);
+                    using DirectoryEntry u1 = new DirectoryEntry(member);
                     // Every member is expected to have sAMAccountName; one without it throws.
                     string strUserName = u1.Properties["sAMAccountName"][0].ToString();
 
@@ -60,9 +63,10 @@ namespace ADSyn
                     db.AddInParameter(cmd, "@UserID", DbType.Int64, Utility.GetUserIDByUserName(strUserName));
                     db.AddInParameter(cmd, "@GroupID", DbType.Int64, lGroupID);
 
-                    db.ExecuteNonQuery(cmd);
+                    db.ExecuteNonQuery(cmd, trans);
                 }
             }
+            trans.Commit();
         }
 
         private long GetGroupIDByName(string strGroupName)

@@ -26,11 +26,11 @@ namespace ADSyn
 
         public void GetOrgBaseInfo()
         {
-            DirectoryEntry entry = new DirectoryEntry(strADPath);
+            using DirectoryEntry entry = new DirectoryEntry(strADPath);
             string strFilter = "(&(objectCategory=organizationalUnit)(objectClass=organizationalUnit))";
-            DirectorySearcher searcher = new DirectorySearcher(entry, strFilter);
+            using DirectorySearcher searcher = new DirectorySearcher(entry, strFilter);
             searcher.Sort = new SortOption("name", SortDirection.Ascending);
-            SearchResultCollection resultCol = searcher.FindAll();
+            using SearchResultCollection resultCol = searcher.FindAll();
             ArrayList listADOrgCode = new ArrayList();
             foreach (SearchResult item in resultCol)
             {                

@@ -26,11 +26,13 @@ namespace ADSyn
 
         public void GetUserBaseInfo()
         {
-            DirectoryEntry entry = new DirectoryEntry(strADPath);
+            using DirectoryEntry entry = new DirectoryEntry(strADPath);
             string strFilter = "(&(objectCategory=person)(objectClass=user))";
-            DirectorySearcher searcher = new DirectorySearcher(entry, strFilter);
+            using DirectorySearcher searcher = new DirectorySearcher(entry, strFilter);
             searcher.Sort = new SortOption("name", SortDirection.Ascending);
-            SearchResultCollection resultCol = searcher.FindAll();
+            // Pages past the server's size limit, so no account is left out and then deleted.
+            searcher.PageSize = 1000;
+            using SearchResultCollection resultCol = searcher.FindAll();
 
             ArrayList listUser = new ArrayList();
 

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.DirectoryServices.Protocols;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Xml.Linq;
 
 using MySqlConnector;
@@ -100,6 +102,9 @@ namespace ADSyn.Tests
             }, SyncRun.Rows("SELECT OrgCode, OrgName, OrgADR, OrgDesc FROM org ORDER BY OrgCode"));
         }
 
+        /// <summary>
+        /// The sample holds more users than the directory gives to a search that asks for no pages.
+        /// </summary>
         [Fact]
         public void Users()
         {
@@ -194,6 +199,34 @@ namespace ADSyn.Tests
 
             Assert.Equal(new[] { "ab.wang" }, SyncRun.Rows(manager));
             Assert.Equal(before, rest());
+        }
+
+        [Fact]
+        public void MembershipStaysAsItWasWhenAGroupHoldsAMemberWithoutAnAccountName()
+        {
+            const string contact = "CN=Partner,DC=corp,DC=example";
+            const string membership = "SELECT * FROM UserGroup ORDER BY 1, 2";
+            new SyncRun();
+            string[] before = SyncRun.Rows(membership);
+
+            using (var directory = new LdapConnection(new LdapDirectoryIdentifier("localhost", 3890),
+                new NetworkCredential("CN=admin,DC=corp,DC=example", "adsyn"), AuthType.Basic))
+            {
+                directory.SessionOptions.ProtocolVersion = 3;
+                directory.SendRequest(new AddRequest(contact, new DirectoryAttribute("objectClass", "inetOrgPerson", "adEntry"),
+                    new DirectoryAttribute("objectCategory", "person"), new DirectoryAttribute("name", "Partner"), new DirectoryAttribute("sn", "Partner")));
+                directory.SendRequest(new ModifyRequest("CN=Managers,DC=corp,DC=example", DirectoryAttributeOperation.Add, "member", contact));
+                try
+                {
+                    Assert.Equal("开始与AD同步……\n与AD同步失败！\n", SyncRun.Run(SyncRun.ProgramDir));
+                    Assert.Equal(before, SyncRun.Rows(membership));
+                }
+                finally
+                {
+                    directory.SendRequest(new ModifyRequest("CN=Managers,DC=corp,DC=example", DirectoryAttributeOperation.Delete, "member", contact));
+                    directory.SendRequest(new DeleteRequest(contact));
+                }
+            }
         }
     }
 }

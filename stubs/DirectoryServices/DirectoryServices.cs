@@ -1,6 +1,7 @@
 // Stand-in for System.DirectoryServices, which works on Windows only. It has only the members that
 // ADSyn calls and hands each of them on to System.DirectoryServices.Protocols: an anonymous bind to
-// the host and port of an LDAP://host:port/DN path.
+// the host and port of an LDAP://host:port/DN path. Each search opens and closes its own connection,
+// so Dispose has nothing to release.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,7 +9,7 @@ using System.DirectoryServices.Protocols;
 
 namespace System.DirectoryServices
 {
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         internal readonly string Server;
         internal readonly string DistinguishedName;
@@ -46,29 +47,54 @@ namespace System.DirectoryServices
                 : new List<object>();
         }
 
-        internal SearchResultCollection Search(string filter, SearchScope scope)
+        public void Dispose()
+        {
+        }
+
+        /// <summary>
+        /// A pageSize above 0 asks for the entries page by page. Without pages, a search that passes the
+        /// server's size limit gives the entries up to it, as in Active Directory.
+        /// </summary>
+        internal SearchResultCollection Search(string filter, SearchScope scope, int pageSize = 0)
         {
             string[] hostAndPort = Server.Split(':');
             var identifier = new LdapDirectoryIdentifier(hostAndPort[0], hostAndPort.Length > 1 ? int.Parse(hostAndPort[1]) : 389);
             using (var connection = new LdapConnection(identifier) { AuthType = AuthType.Anonymous })
             {
                 connection.SessionOptions.ProtocolVersion = 3;
-                var response = (SearchResponse)connection.SendRequest(new SearchRequest(DistinguishedName, filter, scope));
+                var request = new SearchRequest(DistinguishedName, filter, scope);
+                var page = new PageResultRequestControl(pageSize);
+                if (pageSize > 0)
+                    request.Controls.Add(page);
                 var results = new SearchResultCollection();
-                foreach (SearchResultEntry entry in response.Entries)
+                do
                 {
-                    var result = new SearchResult { Path = "LDAP://" + Server + "/" + entry.DistinguishedName };
-                    // Protocols keeps no order of the attributes, so their names come sorted.
-                    foreach (DirectoryAttribute attribute in entry.Attributes.Values.Cast<DirectoryAttribute>().OrderBy(a => a.Name, StringComparer.Ordinal))
-                        result.Properties[attribute.Name] = attribute.GetValues(typeof(string));
-                    results.Add(result);
+                    SearchResponse response;
+                    try
+                    {
+                        response = (SearchResponse)connection.SendRequest(request);
+                    }
+                    catch (DirectoryOperationException e) when (e.Response.ResultCode == ResultCode.SizeLimitExceeded)
+                    {
+                        response = (SearchResponse)e.Response;
+                    }
+                    foreach (SearchResultEntry entry in response.Entries)
+                    {
+                        var result = new SearchResult { Path = "LDAP://" + Server + "/" + entry.DistinguishedName };
+                        // Protocols keeps no order of the attributes, so their names come sorted.
+                        foreach (DirectoryAttribute attribute in entry.Attributes.Values.Cast<DirectoryAttribute>().OrderBy(a => a.Name, StringComparer.Ordinal))
+                            result.Properties[attribute.Name] = attribute.GetValues(typeof(string));
+                        results.Add(result);
+                    }
+                    page.Cookie = response.Controls.OfType<PageResultResponseControl>().SingleOrDefault()?.Cookie ?? new byte[0];
                 }
+                while (page.Cookie.Length > 0);
                 return results;
             }
         }
     }
 
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         readonly DirectoryEntry searchRoot;
         readonly string filter;
@@ -81,12 +107,18 @@ namespace System.DirectoryServices
 
         public SortOption Sort { get; set; }
 
+        public int PageSize { get; set; }
+
+        public void Dispose()
+        {
+        }
+
         /// <summary>
         /// A subtree search under the entry's DN, sorted on the first value of Sort's property.
         /// </summary>
         public SearchResultCollection FindAll()
         {
-            SearchResultCollection results = searchRoot.Search(filter, SearchScope.Subtree);
+            SearchResultCollection results = searchRoot.Search(filter, SearchScope.Subtree, PageSize);
             if (Sort != null)
                 results.Sort((a, b) => StringComparer.OrdinalIgnoreCase.Compare(a.Properties[Sort.PropertyName][0], b.Properties[Sort.PropertyName][0]));
             return results;
@@ -114,8 +146,11 @@ namespace System.DirectoryServices
         public PropertyCollection Properties { get; } = new PropertyCollection();
     }
 
-    public class SearchResultCollection : List<SearchResult>
+    public class SearchResultCollection : List<SearchResult>, IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>

@@ -22,7 +22,8 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
     }
 
     /// <summary>
-    /// Every call opens a connection of its own, so a command can run while a reader is open.
+    /// Every call without a transaction opens a connection of its own, so a command can run while a
+    /// reader is open.
     /// </summary>
     public class Database
     {
@@ -72,6 +73,27 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         {
             using (var command = new MySqlCommand(commandText) { CommandType = commandType })
                 return ExecuteNonQuery(command);
+        }
+
+        /// <summary>
+        /// A connection that is not open yet, for a transaction.
+        /// </summary>
+        public DbConnection CreateConnection()
+        {
+            return new MySqlConnection(connectionString);
+        }
+
+        public int ExecuteNonQuery(DbCommand command, DbTransaction transaction)
+        {
+            command.Connection = transaction.Connection;
+            command.Transaction = transaction;
+            return command.ExecuteNonQuery();
+        }
+
+        public int ExecuteNonQuery(DbTransaction transaction, CommandType commandType, string commandText)
+        {
+            using (var command = new MySqlCommand(commandText) { CommandType = commandType })
+                return ExecuteNonQuery(command, transaction);
         }
 
         /// <summary>
