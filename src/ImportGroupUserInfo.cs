@@ -46,16 +46,16 @@ namespace ADSyn
                 // this.
                 long lGroupID = GetGroupIDByName(strGroupName);
 
-                using DirectoryEntry task = new DirectoryEntry(item.Path);
+                using DirectoryEntry groupEntry = new DirectoryEntry(item.Path);
                 // Calls the ADSI Members method through reflection. Each returned native object is
                 // wrapped in a DirectoryEntry below.
-                object Members1 = task.Invoke("Members", null);
+                object members = groupEntry.Invoke("Members", null);
 
-                foreach (object member in (IEnumerable)Members1)
+                foreach (object member in (IEnumerable)members)
                 {
-                    using DirectoryEntry u1 = new DirectoryEntry(member);
+                    using DirectoryEntry memberEntry = new DirectoryEntry(member);
                     // Every member is expected to have sAMAccountName; one without it throws.
-                    string strUserName = u1.Properties["sAMAccountName"][0].ToString();
+                    string strUserName = memberEntry.Properties["sAMAccountName"][0].ToString();
 
                     DbCommand cmd = db.GetStoredProcCommand("AddGroupUserInfo");
                     // The user ID comes from the user table, so users must be imported before
