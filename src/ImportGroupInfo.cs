@@ -74,13 +74,13 @@ namespace ADSyn
             CheckDBGroupInAD(listGroups);
         }
 
-        private bool CheckADInDB(string strGoupName)
+        private bool CheckADInDB(string strGroupName)
         {
             bool bExist = false;
 
             DbCommand cmd = db.GetStoredProcCommand("CheckADGroupInDB");
 
-            db.AddInParameter(cmd, "@GroupName", DbType.String, strGoupName);
+            db.AddInParameter(cmd, "@GroupName", DbType.String, strGroupName);
             db.AddOutParameter(cmd, "@CheckResult", DbType.Boolean, 1);
 
             db.ExecuteNonQuery(cmd);

@@ -114,13 +114,13 @@ namespace ADSyn
             return lUserID;
         }
 
-        public static long GetUserIDByUserName(string strUserNameName)
+        public static long GetUserIDByUserName(string strUserName)
         {
             long lUserID = 0;
 
             Database db = DatabaseFactory.CreateDatabase();
             DbCommand cmd = db.GetStoredProcCommand("GetUserIDByUserName");
-            db.AddInParameter(cmd, "@UserName", DbType.String, strUserNameName);
+            db.AddInParameter(cmd, "@UserName", DbType.String, strUserName);
             db.AddOutParameter(cmd, "@UserID", DbType.Int64, 8);
 
             db.ExecuteNonQuery(cmd);
