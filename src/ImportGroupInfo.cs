@@ -106,16 +106,16 @@ namespace ADSyn
 
             using (IDataReader dr = db.ExecuteReader(cmd))
             {
-                string str = "";
+                string strGroupName = "";
                 while (dr.Read())
                 {
-                    str = dr["GroupName"].ToString();
+                    strGroupName = dr["GroupName"].ToString();
 
                     // The match is exact and case-sensitive. A stored name differing only in case
                     // from the directory value is deleted.
-                    if (listGroups.IndexOf(str) == -1)
+                    if (listGroups.IndexOf(strGroupName) == -1)
                     {
-                        DeleteGroupByName(str);
+                        DeleteGroupByName(strGroupName);
                     }
                 }
             }

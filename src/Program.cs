@@ -27,8 +27,8 @@ namespace ADSyn
                 ImportGroupInfo igi = new ImportGroupInfo();
                 igi.GetGroupInfo();
 
-                ImportGroupUserInfo iguif = new ImportGroupUserInfo();
-                iguif.GetGroupUserInfo();
+                ImportGroupUserInfo igui = new ImportGroupUserInfo();
+                igui.GetGroupUserInfo();
 
                 Console.WriteLine("与AD同步成功！");
             }
