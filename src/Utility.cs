@@ -17,7 +17,7 @@ namespace ADSyn
         public static void WriteLog(string strMsg)
         {
             StreamWriter swLog = null;
-            string LogPath = AppDomain.CurrentDomain.BaseDirectory.ToString() + "Log.txt";
+            string LogPath = AppDomain.CurrentDomain.BaseDirectory + "Log.txt";
 
             try
             {
@@ -60,8 +60,8 @@ namespace ADSyn
             {
                 byte bOne = b[i];
                 if (
-                        (Convert.ToInt32(bOne) > 64 && Convert.ToInt32(bOne) < 91) ||
-                        (Convert.ToInt32(bOne) > 96 && Convert.ToInt32(bOne) < 123)
+                        (bOne > 64 && bOne < 91) ||
+                        (bOne > 96 && bOne < 123)
                     )
                 {
                     strOrgCode += ascii.GetString(b, i, 1);
