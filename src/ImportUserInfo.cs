@@ -150,7 +150,7 @@ namespace ADSyn
 
         public bool CheckADInDB(string strUserName)
         {
-            bool isValid = false;
+            bool bExist = false;
 
             DbCommand cmd = db.GetStoredProcCommand("CheckUserADInDB");
 
@@ -160,9 +160,9 @@ namespace ADSyn
             db.ExecuteNonQuery(cmd);
 
             // A null output would make Convert.ToBoolean throw rather than return false.
-            isValid = Convert.ToBoolean(cmd.Parameters["@CheckResult"].Value);
+            bExist = Convert.ToBoolean(cmd.Parameters["@CheckResult"].Value);
 
-            return isValid;
+            return bExist;
         }
 
         public bool CheckDBUserExistInAD(ArrayList listADUser)
